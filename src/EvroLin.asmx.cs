@@ -1100,6 +1100,7 @@ namespace PayWeb
                     Params.Add("AuthType", AuthType);
                     Params.Add("RefundFee", RefundFee.ToString());
                     Params.Add("PayMoney", PayMoney.ToString());
+                    Params.Add("RefundReason", RefundReason);
                     Params.Add("DeviceNo", DeviceNo);
                     Params.Add("Organ", Organ);
                     Params.Add("Operator", Operator);
