@@ -4,6 +4,7 @@
 set -eu
 cd "$(dirname "$0")"
 mkdir -p logs
+rm -rf src/logs/PayLogs  # the tests read today's payment logs: this run's alone
 dotnet build src/PayWeb.csproj -nologo -v q
 offline=$(mktemp -d)
 cp -r src/. "$offline"

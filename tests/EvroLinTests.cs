@@ -148,6 +148,9 @@ public class EvroLinTests
         string answer = Call("Inquirepolling", $"order_id={id}&pay_nd=&auth_type=0100086018&rec_organ=O1&rec_device=D1&{Area}");
         Assert.Equal("SUCCESS", Get(answer, "state"));
         Assert.Contains("支付成功", WaitForLog("PayV3_Success", id));
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        Call("Inquirepolling", $"order_id={NewId()}&pay_nd=&auth_type=0100086018&rec_organ=O1&rec_device=D1&{Area}");
+        Assert.InRange(watch.Elapsed.TotalSeconds, 4, 10);
     }
 
     [Fact]
@@ -169,7 +172,9 @@ public class EvroLinTests
         PayV2(id, "0100086018", "134567890123456789", 500);
         string answer = Call("Inquire", $"order_id={id}&pay_nd=&auth_type=0100086018&rec_organ=O1&{Area}");
         Assert.Equal(("SUCCESS", "500"), (Get(answer, "state"), Get(answer, "money")));
+        var watch = System.Diagnostics.Stopwatch.StartNew();
         Assert.Equal("ORDERNOTEXIST", Get(Call("Inquire", $"order_id={NewId()}&pay_nd=&auth_type=0100086018&rec_organ=O1&{Area}"), "err_code"));
+        Assert.InRange(watch.Elapsed.TotalSeconds, 0, 2);
     }
 
     [Fact]
