@@ -11,7 +11,7 @@ cp -r src/. "$offline"
 sed -i 's#key="IsOnline" value="1"#key="IsOnline" value="0"#' "$offline/Web.config"
 OFFLINE_APP=$offline bash run.sh > logs/run.log 2>&1 &
 pid=$!
-trap 'kill $pid; wait $pid; rm -rf "$offline"' EXIT
+trap 'kill $pid; wait $pid || true; rm -rf "$offline"' EXIT
 for i in $(seq 120); do
     curl -sf -X POST -d '' http://127.0.0.1:8080/EvroLin.asmx/PayHandShake > /dev/null && break
     kill -0 $pid || { cat logs/run.log; exit 1; }
