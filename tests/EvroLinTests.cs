@@ -183,7 +183,7 @@ public class EvroLinTests
         string id = NewId();
         PayV2(id, "84", "6200138000000001", 3000);
         Assert.Equal("2000", Get(Call("Refund", RefundFields(id, 1000) + "&goods_info=[\"G1\"]"), "left"));
-        Assert.Contains("\"goods_info\":\"[\\\"G1\\\"]\"", WaitForLog("PayHttp", id));
+        Assert.Contains("\"goods_info\":\"[\\\"G1\\\"]\"", File.ReadAllText(FindRoot() + "/logs/stubs.log"));
         Assert.Equal("退款金额超过可退金额:2000", Get(Call("Refund", RefundFields(id, 2001)), "return_msg"));
         Assert.Equal("0", Get(Call("Refundpolling", RefundFields(id, 2000)), "left"));
     }

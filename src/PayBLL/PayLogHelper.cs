@@ -62,9 +62,8 @@ namespace PayBLL
             {
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                string body = request.ToString(Formatting.None);
-                string response = client.UploadString(url, body);
-                Submit.Log("PayHttp", url + "--请求:" + body + "--返回:" + response);
+                string response = client.UploadString(url, request.ToString(Formatting.None));
+                Submit.Log("PayHttp", url + "--返回:" + response);
                 return JObject.Parse(response);
             }
         }
