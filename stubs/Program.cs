@@ -178,11 +178,7 @@ JsonObject Fail(string message) => new JsonObject { ["return_code"] = "FAIL", ["
 
 JsonObject Ok(string message, JsonObject fields)
 {
-    var reply = new JsonObject { ["return_code"] = "SUCCESS", ["return_msg"] = message };
-    foreach (var field in fields.ToList())
-    {
-        fields.Remove(field.Key);
-        reply[field.Key] = field.Value;
-    }
-    return reply;
+    fields.Insert(0, "return_code", "SUCCESS");
+    fields.Insert(1, "return_msg", message);
+    return fields;
 }
