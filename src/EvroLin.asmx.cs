@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Security;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
@@ -420,7 +421,7 @@ namespace PayWeb
                       "<TYPE>REMOTEACCESS</TYPE>" +
                       "<CODE>200</CODE>" +
                       "<TITLE>系统异常</TITLE>" +
-                      "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                      "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 Submit.Log("Systemerrorlog", order_id + "--系统异常：" + ex.Message + ex.InnerException?.Message);
                 return webservicexmlstr;
             }
@@ -468,7 +469,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE>" +
                     "</HEAD>" +
                     "</BODY>" +
                     "</WU_ROOT>";
@@ -507,7 +508,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE>" +
                     "</HEAD>" +
                     "</BODY>" +
                     "</WU_ROOT>";
@@ -547,7 +548,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE>" +
                     "</HEAD>" +
                     "</BODY>" +
                     "</WU_ROOT>";
@@ -599,7 +600,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE>" +
                     "</HEAD>" +
                     "</BODY>" +
                     "</WU_ROOT>";
@@ -649,7 +650,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE>" +
                     "</HEAD>" +
                     "</BODY>" +
                     "</WU_ROOT>";
@@ -697,7 +698,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE>" +
                     "</HEAD>" +
                     "</BODY>" +
                     "</WU_ROOT>";
@@ -755,7 +756,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE>" +
                     "</HEAD>" +
                     "</BODY>" +
                     "</WU_ROOT>";
@@ -815,7 +816,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE>" +
                     "</HEAD>" +
                     "</BODY>" +
                     "</WU_ROOT>";
@@ -849,7 +850,7 @@ namespace PayWeb
                       "<TYPE>REMOTEACCESS</TYPE>" +
                       "<CODE>200</CODE>" +
                       "<TITLE>系统异常</TITLE>" +
-                      "<MESSAGE>" + ex.Message + ex + "InnerException:" + ex.InnerException?.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>";
+                      "<MESSAGE>" + SecurityElement.Escape(ex.Message + ex + "InnerException:" + ex.InnerException?.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>";
             }
 
             Submit.Log("GetWxPayFaceAuthinfo_Params_OutStr", msg);
@@ -936,7 +937,7 @@ namespace PayWeb
                     "<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
-                    "<TITLE>系统异常</TITLE>" + "<MESSAGE>" + ex.Message + "InnerException:" + ex.InnerException?.Message
+                    "<TITLE>系统异常</TITLE>" + "<MESSAGE>" + SecurityElement.Escape(ex.Message + "InnerException:" + ex.InnerException?.Message)
                     + "</MESSAGE></HEAD><BODY/></WU_ROOT>";
                 Submit.Log("FaceInfo_Result_OutStr",
                     "orderid:" + order_id + "--subject:" + subject + "--money:" + money.ToString() +
@@ -1372,7 +1373,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 Submit.Log("Systemerrorlog", order_id + "--系统异常：" + ex.Message + ex.InnerException?.Message);
                 return webservicexmlstr;
             }
@@ -1400,7 +1401,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 Submit.Log("Systemerrorlog",
                     orderId + "--系统异常：" + ex.Message + ex.InnerException?.Message);
                 return webservicexmlstr;
@@ -1428,7 +1429,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 Submit.Log("Systemerrorlog",
                     orderId + "--系统异常：" + ex.Message + ex.InnerException?.Message);
                 return webservicexmlstr;
@@ -1455,7 +1456,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 Submit.Log("Systemerrorlog",
                     mobile + "--系统异常：" + ex.Message + ex.InnerException?.Message);
                 return webservicexmlstr;
@@ -1482,7 +1483,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 Submit.Log("Systemerrorlog",
                     code + "--系统异常：" + ex.Message + ex.InnerException?.Message);
                 return webservicexmlstr;
@@ -1511,7 +1512,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 Submit.Log("Systemerrorlog",
                     code + "--系统异常：" + ex.Message + ex.InnerException?.Message);
                 return webservicexmlstr;
@@ -1538,7 +1539,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 Submit.Log("Systemerrorlog",
                     code + "--系统异常：" + ex.Message + ex.InnerException?.Message);
                 return webservicexmlstr;
@@ -1567,7 +1568,7 @@ namespace PayWeb
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>系统异常</TITLE>" +
-                    "<MESSAGE>" + ex.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
+                    "<MESSAGE>" + SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD></BODY></WU_ROOT>";
                 return webservicexmlstr;
             }
         }
