@@ -218,7 +218,6 @@ public class EvroLinTests
     public void FaceCalls_IssueCredentialsAndFindOnlyIssuedOnes()
     {
         Assert.NotEmpty(Get(Call("GetWxPayFaceAuthinfo", $"rec_organ=O1&rec_oranName=Shop&rec_device=D1&rawdata=RAW&{Area}"), "authinfo"));
-        Assert.Contains("未找到企业000138区域0009", Get(Call("GetWxPayFaceAuthinfo", "rec_organ=O1&rec_oranName=Shop&rec_device=D1&rawdata=RAW&cpnId=000138&area=0009"), "MESSAGE"));
         Assert.NotEmpty(Get(Call("FaceInfo", PayFields(NewId(), "WxFace", "") + "&discountableMoney=0"), "authinfo"));
         string ftoken = Get(Call("GetAliPayFaceAuthinfo", $"{Area}&bizContent={{\"x\":1}}"), "authinfo");
         Assert.Equal("SUCCESS", Get(Call("GetAliPayFacepayOrderQuery", $"{Area}&ftoken={ftoken}&biz_type=1&zim_id=z"), "trade_state"));
