@@ -1391,7 +1391,6 @@ namespace PayWeb
                 Submit.Log("Systemerrorlog",
                     "青禾收银请求---XYInquire---order_id:" + orderId + "--mobile:" + mobile + ",--logMonth:" + logMonth +
                     ",--balanceType:" + balanceType);
-                string extparms = HttpContext.Current.Request.QueryString["extparms"];
                 return new PayWebSubmit(cpnId, area).XYInquire(orderId, mobile, logMonth, balanceType);
             }
             catch (Exception ex)
@@ -1419,7 +1418,6 @@ namespace PayWeb
                     SecurityProtocolType.Tls12;
                 Submit.Log("Systemerrorlog",
                     $"青禾收银请求---XYRefund---order_id:{orderId}--mobile:{mobile},--amount:{amount},--sourceId:{sourceId}");
-                string extparms = HttpContext.Current.Request.QueryString["extparms"];
                 return new PayWebSubmit(cpnId, area).XYRefund(orderId, amount, mobile, sourceId);
             }
             catch (Exception ex)
@@ -1446,7 +1444,6 @@ namespace PayWeb
                     SecurityProtocolType.Tls12;
                 Submit.Log("Systemerrorlog",
                     $"青禾收银请求---XYBalanceQuery---mobile:{mobile}");
-                string extparms = HttpContext.Current.Request.QueryString["extparms"];
                 return new PayWebSubmit(cpnId, area).XYBalanceQuery(mobile);
             }
             catch (Exception ex)
@@ -1473,7 +1470,6 @@ namespace PayWeb
                     SecurityProtocolType.Tls12;
                 Submit.Log("Systemerrorlog",
                     $"青禾收银请求---XYCouponCheck---code:{code}--discount:{channel}--organ:{organ}");
-                string extparms = HttpContext.Current.Request.QueryString["extparms"];
                 return new PayWebSubmit(cpnId, area).XYCouponCheck(code, channel, organ);
             }
             catch (Exception ex)
@@ -1501,7 +1497,6 @@ namespace PayWeb
                     SecurityProtocolType.Tls12;
                 Submit.Log("Systemerrorlog",
                     $"青禾收银请求---XYCouponVerify---code:{code}--transaction_id:{transaction_id}--use_discount:{use_discount}--organ:{organ}--operat:{operat}");
-                string extparms = HttpContext.Current.Request.QueryString["extparms"];
                 return new PayWebSubmit(cpnId, area).XYCouponVerify(code, transaction_id, use_discount, operat,
                     organ);
             }
@@ -1529,7 +1524,6 @@ namespace PayWeb
                     SecurityProtocolType.Tls12;
                 Submit.Log("Systemerrorlog",
                     $"青禾收银请求---XYCouponRollback---code:{code}--operat:{operat}");
-                string extparms = HttpContext.Current.Request.QueryString["extparms"];
                 return new PayWebSubmit(cpnId, area).XYCouponRollback(code, operat);
             }
             catch (Exception ex)
@@ -1558,7 +1552,6 @@ namespace PayWeb
                 Submit.Log("Systemerrorlog",
                     "青禾收银请求---XYCouponRollback---storeId:" + storeId + "--mobile:" + mobile + "--verifyCode:" +
                     verifyCode + "--goods:" + goods + "--cpnId:" + cpnId + "--area:" + area);
-                string extparms = HttpContext.Current.Request.QueryString["extparms"];
                 return new PayWebSubmit(cpnId, area).XYgoodsCouponCal(storeId, mobile, verifyCode, goods);
             }
             catch (Exception ex)
