@@ -1209,7 +1209,7 @@ namespace PayWeb
                     }
 
                     // 使用decimal避免浮点精度问题
-                    if (ordermoneyStr.ToString().Contains("."))
+                    if (ordermoneyStr.Contains("."))
                     {
                         // 小数形式（如 "100.50"），视为元，乘以100后四舍五入到分
                         ordermoney = Convert.ToInt32(Convert.ToDecimal(ordermoneyStr) * 100);
@@ -1279,7 +1279,7 @@ namespace PayWeb
 
             try
             {
-                var result = new AcctHelper().CheckActNotMac(cpnId, area);
+                new AcctHelper().CheckActNotMac(cpnId, area);
             }
             catch (Exception e)
             {
